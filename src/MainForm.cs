@@ -16,6 +16,8 @@ CheckBox recursive=new CheckBox(),clear=new CheckBox(),subs=new CheckBox();Theme
 List<Plan> plans=new List<Plan>();Dictionary<string,Dictionary<string,object>> matches=new Dictionary<string,Dictionary<string,object>>();
 ProgressBar progress=new ProgressBar();
 string settings=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"NexusRename","settings.json");
+// The TVmaze API base address; NEXUSRENAME_API points it elsewhere, such as a local stand-in.
+string api=Environment.GetEnvironmentVariable("NEXUSRENAME_API")??"https://api.tvmaze.com";
 public MainForm(){
 Text="Nexus Rename 0.2.3";ClientSize=new Size(1180,790);MinimumSize=new Size(1000,740);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(244,247,252);Font=new Font("Segoe UI",10F);AutoScaleMode=AutoScaleMode.Dpi;
 var outer=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=10};foreach(var h in new[]{76,46,48,46,34})outer.RowStyles.Add(new RowStyle(SizeType.Absolute,h));outer.RowStyles.Add(new RowStyle(SizeType.Percent,100));foreach(var h in new[]{52,8,94,30})outer.RowStyles.Add(new RowStyle(SizeType.Absolute,h));Controls.Add(outer);
@@ -93,7 +95,7 @@ void SetBusy(bool value){foreach(var c in new Control[]{browse,scan,find,apply,u
 /// retried up to 3 times after 1.2, 2.4 and 3.6 seconds. A 429 on the fourth try, or any other
 /// error, is thrown.
 /// </summary>
-object Get(string url){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;for(int i=0;i<4;i++){try{var r=(HttpWebRequest)WebRequest.Create("https://api.tvmaze.com"+url);r.Timeout=20000;r.UserAgent="NexusRename/0.2.3";using(var resp=r.GetResponse())using(var sr=new System.IO.StreamReader(resp.GetResponseStream()))return Core.Json().DeserializeObject(sr.ReadToEnd());}catch(WebException e){if(e.Response is HttpWebResponse&&((HttpWebResponse)e.Response).StatusCode==(HttpStatusCode)429&&i<3){System.Threading.Thread.Sleep(1200*(i+1));continue;}throw;}}throw new Exception("Lookup failed.");}
+object Get(string url){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;for(int i=0;i<4;i++){try{var r=(HttpWebRequest)WebRequest.Create(api+url);r.Timeout=20000;r.UserAgent="NexusRename/0.2.3";using(var resp=r.GetResponse())using(var sr=new System.IO.StreamReader(resp.GetResponseStream()))return Core.Json().DeserializeObject(sr.ReadToEnd());}catch(WebException e){if(e.Response is HttpWebResponse&&((HttpWebResponse)e.Response).StatusCode==(HttpStatusCode)429&&i<3){System.Threading.Thread.Sleep(1200*(i+1));continue;}throw;}}throw new Exception("Lookup failed.");}
 /// <summary>
 /// The id in the label keeps keys in matches unique when two shows share a name and premiere.
 /// </summary>

@@ -1,20 +1,85 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using NexusRename;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Starts MainForm as Program does, with settings kept in a temporary folder, and reaches its private members.</summary>
+/// <summary>The tests that start MainForm; the stand-in server they share stops after them.</summary>
+[CollectionDefinition("App")]
+public class AppCollection : ICollectionFixture<AppCollection>, IDisposable
+{
+    public void Dispose() { App.Stop(); }
+}
+
+/// <summary>
+/// Starts MainForm as Program does, with settings in a temporary folder and the API pointed at
+/// stubs/tvmaze.py on a free loopback port, and reaches its private members.
+/// </summary>
 static class App
 {
-    public static readonly string Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nexus-data-" + Guid.NewGuid().ToString("N"))).FullName;
+    public static readonly string Data = Folder("nexus-data");
     public static string Settings { get { return Path.Combine(Data, "NexusRename", "settings.json"); } }
+    static readonly Lazy<string> api = new Lazy<string>(StartApi);
+    static Process server;
+    public static void Stop() { if (server != null && !server.HasExited) server.Kill(); }
     public static MainForm Form()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        Environment.SetEnvironmentVariable("NEXUSRENAME_API", api.Value);
         return new MainForm();
+    }
+    public static string Folder(string prefix)
+    {
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + "-" + Guid.NewGuid().ToString("N"))).FullName;
+    }
+    public static string Stubs
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tvmaze.py"))) dir = dir.Parent;
+            return Path.Combine(dir.FullName, "stubs");
+        }
+    }
+    static string StartApi()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "tvmaze.py") + "\" " + port) { UseShellExecute = false, RedirectStandardError = true });
+        server.ErrorDataReceived += delegate { }; server.BeginErrorReadLine();
+        for (int i = 0; i < 100; i++)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return "http://127.0.0.1:" + port; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        throw new Exception("The TVmaze stand-in did not start.");
+    }
+    /// <summary>Makes an .mkv with mkvmerge from one VP8 key frame of the given size, in IVF.</summary>
+    public static string Video(string folder, string name, int width, int height, params string[] options)
+    {
+        string ivf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ivf"), output = Path.Combine(folder, name);
+        using (var writer = new BinaryWriter(File.Create(ivf)))
+        {
+            writer.Write("DKIF".ToCharArray()); writer.Write((short)0); writer.Write((short)32); writer.Write("VP80".ToCharArray());
+            writer.Write((short)width); writer.Write((short)height); writer.Write(30); writer.Write(1); writer.Write(1); writer.Write(0);
+            writer.Write(26); writer.Write(0L);
+            writer.Write(new byte[] { 0x10, 0, 0, 0x9d, 0x01, 0x2a }); writer.Write((short)width); writer.Write((short)height); writer.Write(new byte[16]);
+        }
+        var arguments = new[] { "-q", "-o", output }.Concat(options).Concat(new[] { ivf }).Select(x => "\"" + x + "\"");
+        using (var process = Process.Start(new ProcessStartInfo("mkvmerge", string.Join(" ", arguments)) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string said = process.StandardOutput.ReadToEnd(); process.WaitForExit();
+            if (process.ExitCode != 0) throw new Exception("mkvmerge: " + said);
+        }
+        File.Delete(ivf);
+        return output;
     }
     public static T Field<T>(object target, string name)
     {

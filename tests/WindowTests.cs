@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using NexusRename;
 using Xunit;
 
+[Collection("App")]
 public class WindowTests
 {
     [Fact]
