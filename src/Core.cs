@@ -143,9 +143,11 @@ namespace NexusRename
             {
                 XElement targets = tag.Element("Targets");
                 // A tag counts as global when it has no Targets or no element ending in UID. Only
-                // its TITLE entries are removed, so track and chapter tags keep theirs.
+                // its TITLE entries are removed, so track and chapter tags keep theirs. A global tag
+                // left with no Simple is dropped, since mkvpropedit rejects a Tag without one.
                 bool global = targets == null || !targets.Elements().Any(x => x.Name.LocalName.EndsWith("UID"));
                 if (global) foreach (var title in tag.Descendants("Simple").Where(x => string.Equals((string)x.Element("Name"), "TITLE", StringComparison.OrdinalIgnoreCase)).ToList()) title.Remove();
+                if (global && !tag.Elements("Simple").Any()) tag.Remove();
             }
             // The temporary file sits beside the video with a ".nexus-" prefix so Files never
             // lists it. It is deleted even when mkvpropedit fails.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using NexusRename;
 using Xunit;
 
@@ -80,6 +83,25 @@ static class App
         }
         File.Delete(ivf);
         return output;
+    }
+    /// <summary>
+    /// Runs a job as its button does (Apply or Undo), pressing the primary button of each
+    /// AppDialog it shows, and returns the dialogs' texts.
+    /// </summary>
+    public static List<string> Press(MainForm form, string job)
+    {
+        var said = new List<string>(); var seen = new HashSet<AppDialog>();
+        using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            timer.Tick += delegate
+            {
+                foreach (var dialog in Application.OpenForms.OfType<AppDialog>().Where(x => x.Visible && seen.Add(x)).ToList()) { said.Add(dialog.Body.Text); dialog.Primary.PerformClick(); }
+            };
+            timer.Start();
+            var task = (Task)Call(form, job);
+            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+        return said;
     }
     public static T Field<T>(object target, string name)
     {
