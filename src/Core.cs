@@ -17,7 +17,7 @@ namespace NexusRename
     public class Change { public string Source; public string Destination; public string Backup; public string Stage; public string Hash; public bool Undone; }
     public class Journal { public string Version = "0.2.3"; public string Root; public List<Change> Changes = new List<Change>(); }
     public class EpisodeRef { public string Query; public int Season; public List<int> Episodes = new List<int>(); }
-    public class Plan { public string Source; public string Destination; public string Status; public string Outcome; public long Length; public long Modified; public bool Selected; string current; public string PlayPath { get { return current ?? Source; } set { current = value; } } public void Result(string outcome, string message, string path) { Outcome = outcome; Status = message; PlayPath = path; Selected = false; } }
+    public class Plan { public string Source; public string Destination; public string Status; public string Outcome; public long Length; public long Modified; public bool Selected; string current; public string PlayPath { get { return current ?? Source; } } public void Result(string outcome, string message, string path) { Outcome = outcome; Status = message; current = path; Selected = false; } }
     public static class Core
     {
         /// <summary>

@@ -75,12 +75,7 @@ static class App
             writer.Write(26); writer.Write(0L);
             writer.Write(new byte[] { 0x10, 0, 0, 0x9d, 0x01, 0x2a }); writer.Write((short)width); writer.Write((short)height); writer.Write(new byte[16]);
         }
-        var arguments = new[] { "-q", "-o", output }.Concat(options).Concat(new[] { ivf }).Select(x => "\"" + x + "\"");
-        using (var process = Process.Start(new ProcessStartInfo("mkvmerge", string.Join(" ", arguments)) { UseShellExecute = false, RedirectStandardOutput = true }))
-        {
-            string said = process.StandardOutput.ReadToEnd(); process.WaitForExit();
-            if (process.ExitCode != 0) throw new Exception("mkvmerge: " + said);
-        }
+        Core.Run("mkvmerge", new[] { "-q", "-o", output }.Concat(options).Concat(new[] { ivf }).ToArray());
         File.Delete(ivf);
         return output;
     }

@@ -32,11 +32,12 @@ public class WindowTests
             var combo = App.Field<ThemedCombo>(form, "yearMode"); int raised = 0;
             combo.SelectedIndexChanged += delegate { raised++; };
             App.Call(combo, "OpenList");
-            var list = App.Field<ChoiceList>(combo, "list");
+            var popup = App.Field<ToolStripDropDown>(combo, "popup");
+            var list = (ChoiceList)((ToolStripControlHost)popup.Items[0]).Control;
             App.Call(list, "OnKeyDown", new KeyEventArgs(Keys.Down));
             App.Call(list, "OnKeyDown", new KeyEventArgs(Keys.Enter));
             Assert.Equal(1, combo.SelectedIndex); Assert.Equal(1, raised);
-            Assert.False(App.Field<ToolStripDropDown>(combo, "popup").Visible);
+            Assert.False(popup.Visible);
         }
     }
 
