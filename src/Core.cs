@@ -47,9 +47,10 @@ namespace NexusRename
             if (match == null || !match.Success) return null;
             string after = stem.Substring(match.Index + match.Length);
             // Numbering that continues in a form these patterns don't capture gives null rather
-            // than a partial episode list. Examples are a range like "S01E01-E02" and a second
-            // SxxEyy.
-            if (Regex.IsMatch(after, @"(?i)^\s*(?:-\s*(?:e|\d)|e\d|x\d|[ ._]s\d{1,2}e\d)")) return null;
+            // than a partial episode list. Examples are a range like "S01E01-E02" or "S01E01-02"
+            // and a second SxxEyy. A title after a dash, such as "S01E01 - Epilogue" or
+            // "S01E01 - 1984", is not numbering.
+            if (Regex.IsMatch(after, @"(?i)^\s*(?:-\s*(?:e\d|\d{1,2}(?![a-z\d]))|e\d|x\d|[ ._]s\d{1,2}e\d)")) return null;
             // Query is the text before the marker, with dots and underscores turned into spaces.
             var result = new EpisodeRef { Query = Regex.Replace(stem.Substring(0, match.Index), "[._]+", " ").Trim(' ', '-'), Season = int.Parse(match.Groups["s"].Value) };
             result.Episodes.Add(int.Parse(match.Groups["e"].Value));
@@ -138,7 +139,8 @@ namespace NexusRename
         public static void ClearTitles(string file)
         {
             string xml = Run("mkvextract", file, "tags");
-            XDocument doc = XDocument.Parse(xml);
+            // A video with no tags makes mkvextract print nothing, which is read as an empty Tags.
+            XDocument doc = XDocument.Parse(xml.Trim().Length == 0 ? "<Tags />" : xml);
             foreach (XElement tag in doc.Root.Elements("Tag").ToList())
             {
                 XElement targets = tag.Element("Targets");

@@ -118,10 +118,10 @@ void Scan(){string root=string.Empty;var recurse=false;int ym=0;Dictionary<strin
 /// </summary>
 List<Plan> SelectedPlans(){grid.EndEdit();var selected=new List<Plan>();for(int i=0;i<plans.Count;i++)if(Convert.ToBoolean(grid.Rows[i].Cells[0].Value)){if(!plans[i].Selected)continue;selected.Add(plans[i]);}return selected;}
 /// <summary>
-/// Identical source and destination (ignoring case) add no move. A destination already claimed in
-/// this batch, or already on disk, aborts planning.
+/// Identical source and destination add no move; a change of letter case alone is a move. A
+/// destination already claimed in this batch, or already on disk, aborts planning.
 /// </summary>
-void AddMove(List<Change> moves,string src,string dest){if(string.Equals(src,dest,StringComparison.OrdinalIgnoreCase))return;if(moves.Any(x=>string.Equals(x.Destination,dest,StringComparison.OrdinalIgnoreCase)))throw new Exception("Two files target the same filename: "+dest);if(File.Exists(dest)&&!string.Equals(src,dest,StringComparison.OrdinalIgnoreCase))throw new Exception("Target exists: "+dest);moves.Add(new Change{Source=src,Destination=dest});}
+void AddMove(List<Change> moves,string src,string dest){if(string.Equals(src,dest,StringComparison.Ordinal))return;if(moves.Any(x=>string.Equals(x.Destination,dest,StringComparison.OrdinalIgnoreCase)))throw new Exception("Two files target the same filename: "+dest);if(File.Exists(dest)&&!string.Equals(src,dest,StringComparison.OrdinalIgnoreCase))throw new Exception("Target exists: "+dest);moves.Add(new Change{Source=src,Destination=dest});}
 async Task Apply(){List<Plan> selection;try{selection=SelectedPlans();}catch(Exception e){AppDialog.Show(e.Message);return;}if(selection.Count==0){AppDialog.Show("Scan a folder and tick at least one ready row.");return;}var titles=clear.Checked;var subtitles=subs.Checked;var root=lastRoot;var confirm="Rename "+selection.Count+" videos?"+(titles?"\n\nTitle removal keeps complete originals in .nexusrename-backups and a journal in .nexusrename-history. Allow free disk space equal to the selected videos. Keep this folder for Undo.":string.Empty)+"\n\nClose these files in VLC first. No existing target will be overwritten.";if(AppDialog.Show(this,confirm,"Apply preview",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;await Work(()=>ApplyBatch(selection,titles,subtitles,root));}
 /// <summary>
 /// The length and write time from the scan must still match, or the file is refused. A subtitle

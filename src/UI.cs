@@ -98,7 +98,7 @@ namespace NexusRename
                 case Keys.PageDown: value += Page; break;
                 case Keys.Home: value = 0; break;
                 case Keys.End: value = items.Count - 1; break;
-                case Keys.Enter: if (Chosen != null) Chosen(selected); e.Handled = true; return;
+                case Keys.Enter: if (Chosen != null && items.Count > 0) Chosen(selected); e.Handled = true; return;
                 default: base.OnKeyDown(e); return;
             }
             // Clamped to the item range. An empty list leaves `selected` at 0.
@@ -174,8 +174,8 @@ namespace NexusRename
             FormClosing += delegate(object s, FormClosingEventArgs e)
             {
                 // A close by any other route, such as Alt+F4, gets the same default result as the
-                // close button.
-                if (DialogResult == DialogResult.None) DialogResult = question ? DialogResult.No : DialogResult.OK;
+                // close button. The framework may already have set Cancel for such a close.
+                if (DialogResult == DialogResult.None || DialogResult == DialogResult.Cancel) DialogResult = question ? DialogResult.No : DialogResult.OK;
             };
         }
         protected override void OnSizeChanged(EventArgs e)

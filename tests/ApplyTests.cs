@@ -10,12 +10,12 @@ using Xunit;
 [Collection("App")]
 public class ApplyTests
 {
-    /// <summary>Two episodes with a title and a global TITLE tag, and two subtitles beside the second, scanned with Harbor Lights chosen.</summary>
+    /// <summary>Two episodes with a title, the first with no tags at all and the second with a global TITLE tag and two subtitles beside it, scanned with Harbor Lights chosen.</summary>
     static MainForm Scanned(string folder)
     {
         string tags = Path.Combine(folder, "..", Path.GetFileName(folder) + ".xml");
         File.WriteAllText(tags, "<Tags><Tag><Simple><Name>TITLE</Name><String>Global title</String></Simple></Tag></Tags>");
-        App.Video(folder, "Harbor.Lights.S01E01.mkv", 1920, 1080, "--title", "Old title", "--global-tags", tags);
+        App.Video(folder, "Harbor.Lights.S01E01.mkv", 1920, 1080, "--title", "Old title", "--disable-track-statistics-tags");
         App.Video(folder, "Harbor.Lights.S01E02.mkv", 1920, 1080, "--title", "Old title", "--global-tags", tags);
         File.WriteAllText(Path.Combine(folder, "Harbor.Lights.S01E02.srt"), "1");
         File.WriteAllText(Path.Combine(folder, "Harbor.Lights.S01E02.en.srt"), "2");
@@ -42,7 +42,7 @@ public class ApplyTests
         {
             byte[] original = File.ReadAllBytes(Path.Combine(folder, "Harbor.Lights.S01E02.mkv"));
             Assert.StartsWith("Rename 2 videos?", App.Press(form, "Apply").Single());
-            Assert.Null(Title(Night(folder)));
+            Assert.Null(Title(Night(folder))); Assert.Null(Title(Pilot(folder)));
             string tags = Core.Run("mkvextract", Night(folder), "tags");
             Assert.DoesNotContain("TITLE", tags); Assert.Contains("TrackUID", tags);
             Assert.Equal(original, File.ReadAllBytes(Directory.GetFiles(Path.Combine(folder, ".nexusrename-backups"), "Harbor.Lights.S01E02.mkv.backup-*", SearchOption.AllDirectories).Single()));

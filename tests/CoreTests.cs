@@ -15,7 +15,9 @@ public class CoreTests
         Assert.Equal("show name", cross.Query); Assert.Equal(3, cross.Season); Assert.Equal(new[] { 4, 5 }, cross.Episodes);
         Assert.Equal(new[] { 2, 3 }, Core.Parse("Show.S01E02E03.mkv").Episodes);
         Assert.Null(Core.Parse("Show.S01E01E01.mkv"));
-        Assert.Null(Core.Parse("Show.S01E01-E02.mkv"));
+        Assert.Null(Core.Parse("Show.S01E01-E02.mkv")); Assert.Null(Core.Parse("Show.S01E01-02.mkv"));
+        Assert.Equal(new[] { 2 }, Core.Parse("Show.S01E02 - Epilogue.mkv").Episodes);
+        Assert.Equal(new[] { 2 }, Core.Parse("Show.S01E02 - 1984.mkv").Episodes);
         Assert.Null(Core.Parse("Show.Name.Pilot.mkv"));
     }
 
