@@ -140,7 +140,7 @@ namespace NexusRename
         {
             string xml = Run("mkvextract", file, "tags");
             // A video with no tags makes mkvextract print nothing, which is read as an empty Tags.
-            XDocument doc = XDocument.Parse(xml.Trim().Length == 0 ? "<Tags />" : xml);
+            XDocument doc = XDocument.Parse(string.IsNullOrWhiteSpace(xml) ? "<Tags />" : xml);
             foreach (XElement tag in doc.Root.Elements("Tag").ToList())
             {
                 XElement targets = tag.Element("Targets");
