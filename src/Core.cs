@@ -42,8 +42,8 @@ namespace NexusRename
             // Matches "S01E02" with optional further "E03", or "1x02" with optional "x03". The
             // leading separator keeps matches out of words, and (?!\d) stops "E123" from reading
             // as E12.
-            var p = new[] { @"(?i)(?:^|[ ._\-])s(?<s>\d{1,2})[ ._\-]*e(?<e>\d{2})(?<more>(?:[ ._]*e\d{2})*)(?!\d)", @"(?i)(?:^|[ ._\-])(?<s>\d{1,2})x(?<e>\d{2})(?<more>(?:x\d{2})*)(?!\d)" };
-            Match match = null; foreach (var expression in p) { match = Regex.Match(stem, expression); if (match.Success) break; }
+            var patterns = new[] { @"(?i)(?:^|[ ._\-])s(?<s>\d{1,2})[ ._\-]*e(?<e>\d{2})(?<more>(?:[ ._]*e\d{2})*)(?!\d)", @"(?i)(?:^|[ ._\-])(?<s>\d{1,2})x(?<e>\d{2})(?<more>(?:x\d{2})*)(?!\d)" };
+            Match match = null; foreach (var expression in patterns) { match = Regex.Match(stem, expression); if (match.Success) break; }
             if (match == null || !match.Success) return null;
             string after = stem.Substring(match.Index + match.Length);
             // Numbering that continues in a form these patterns don't capture gives null rather
@@ -59,13 +59,13 @@ namespace NexusRename
             if (result.Episodes.Distinct().Count() != result.Episodes.Count) return null;
             return result;
         }
-        public static string Target(string show, EpisodeRef e, string episodeTitle, string year, string resolution)
+        public static string Target(string show, EpisodeRef episode, string episodeTitle, string year, string resolution)
         {
             if (!Regex.IsMatch(year ?? string.Empty, @"^\d{4}$")) throw new Exception("Missing year: review this file.");
             if (string.IsNullOrWhiteSpace(episodeTitle)) throw new Exception("Missing episode title: review this file.");
             // Example: "Show Name", season 2, episodes 3 and 4, "Pilot", 2005, "1080p" give
             // "show.name.s02e03e04.pilot.2005.1080p.pelvotra.mkv".
-            return Slug(show) + ".s" + e.Season.ToString("00") + string.Concat(e.Episodes.Select(x => "e" + x.ToString("00"))) + "." + Slug(episodeTitle) + "." + year + "." + resolution + ".pelvotra.mkv";
+            return Slug(show) + ".s" + episode.Season.ToString("00") + string.Concat(episode.Episodes.Select(x => "e" + x.ToString("00"))) + "." + Slug(episodeTitle) + "." + year + "." + resolution + ".pelvotra.mkv";
         }
         public static string BackupFileName(string source)
         {
@@ -161,13 +161,13 @@ namespace NexusRename
         {
             using (var sha = System.Security.Cryptography.SHA256.Create()) using (var stream = File.OpenRead(file)) return BitConverter.ToString(sha.ComputeHash(stream));
         }
-        public static void Save(string path, Journal j)
+        public static void Save(string path, Journal journal)
         {
             // The journal is written to a temporary file and then swapped in, so an interrupted
             // save leaves the old or the new journal whole. Flush(true) pushes the data to disk
             // before the swap.
             string temporary = path + ".tmp";
-            using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) { byte[] data = Encoding.UTF8.GetBytes(Json().Serialize(j)); stream.Write(data, 0, data.Length); stream.Flush(true); }
+            using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) { byte[] data = Encoding.UTF8.GetBytes(Json().Serialize(journal)); stream.Write(data, 0, data.Length); stream.Flush(true); }
             if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
         }
         public static IEnumerable<string> Files(string root, bool recursive, Action<string> warning)
