@@ -19,7 +19,7 @@ string settings=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder
 // The TVmaze API base address; NEXUSRENAME_API points it elsewhere, such as a local stand-in.
 string api=Environment.GetEnvironmentVariable("NEXUSRENAME_API")??"https://api.tvmaze.com";
 public MainForm(){
-Text="Nexus Rename 0.2.3";ClientSize=new Size(1180,790);MinimumSize=new Size(1000,740);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(244,247,252);Font=new Font("Segoe UI",10F);AutoScaleMode=AutoScaleMode.Dpi;
+Text="Nexus Rename 0.2.3";ClientSize=new Size(1180,790);MinimumSize=new Size(1000,740);StartPosition=FormStartPosition.CenterScreen;BackColor=Palette.Background;Font=new Font("Segoe UI",10F);AutoScaleMode=AutoScaleMode.Dpi;
 var outer=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=10};foreach(var h in new[]{76,46,48,46,34})outer.RowStyles.Add(new RowStyle(SizeType.Absolute,h));outer.RowStyles.Add(new RowStyle(SizeType.Percent,100));foreach(var h in new[]{52,8,94,30})outer.RowStyles.Add(new RowStyle(SizeType.Absolute,h));Controls.Add(outer);
 var header=new Panel{Dock=DockStyle.Fill};header.Controls.Add(new Label{Text="A tidy episode library. Ready for VLC.",AutoSize=true,Location=new Point(0,39),ForeColor=Color.FromArgb(90,108,132)});
 header.Controls.Add(new Label{Text="NEXUS RENAME",AutoSize=true,Font=new Font("Segoe UI",21F,FontStyle.Bold),ForeColor=Color.FromArgb(24,68,135),Location=new Point(0,0)});outer.Controls.Add(header);
@@ -49,7 +49,7 @@ FlowLayoutPanel Row(){return new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContent
 /// Marshals to the UI thread and does nothing once the form is disposed, so late background calls
 /// cannot throw.
 /// </summary>
-void UI(Action a){if(IsDisposed)return;if(InvokeRequired)Invoke((Delegate)a);else a();}
+void UI(Action a){if(IsDisposed)return;if(InvokeRequired)Invoke(a);else a();}
 void Log(string t){UI(()=>log.AppendText(t+Environment.NewLine));}
 /// <summary>
 /// Any option change drops the preview, so a plan built under other settings can never be applied.
@@ -82,7 +82,7 @@ void UndoResult(Change c,bool restored,string message){if(!Path.GetExtension(c.S
 /// <summary>
 /// A missing or unreadable settings file leaves the folder box empty.
 /// </summary>
-void LoadSettings(){try{if(File.Exists(settings)){var s=(Dictionary<string,object>)Core.Json().Deserialize<Dictionary<string,object>>(File.ReadAllText(settings));folder.Text=Convert.ToString(s["folder"]);}}catch{}}
+void LoadSettings(){try{if(File.Exists(settings)){var s=Core.Json().Deserialize<Dictionary<string,object>>(File.ReadAllText(settings));folder.Text=Convert.ToString(s["folder"]);}}catch{}}
 void SaveSettings(){try{Directory.CreateDirectory(Path.GetDirectoryName(settings));File.WriteAllText(settings,Core.Json().Serialize(new{folder=folder.Text}));}catch{}}
 /// <summary>
 /// Runs off the UI thread. The busy flag blocks closing, and errors are logged and shown instead of
@@ -95,7 +95,7 @@ void SetBusy(bool value){foreach(var c in new Control[]{browse,scan,find,apply,u
 /// retried up to 3 times after 1.2, 2.4 and 3.6 seconds. A 429 on the fourth try, or any other
 /// error, is thrown.
 /// </summary>
-object Get(string url){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;for(int i=0;i<4;i++){try{var r=(HttpWebRequest)WebRequest.Create(api+url);r.Timeout=20000;r.UserAgent="NexusRename/0.2.3";using(var resp=r.GetResponse())using(var sr=new System.IO.StreamReader(resp.GetResponseStream()))return Core.Json().DeserializeObject(sr.ReadToEnd());}catch(WebException e){if(e.Response is HttpWebResponse&&((HttpWebResponse)e.Response).StatusCode==(HttpStatusCode)429&&i<3){System.Threading.Thread.Sleep(1200*(i+1));continue;}throw;}}throw new Exception("Lookup failed.");}
+object Get(string url){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;for(int i=0;i<4;i++){try{var r=(HttpWebRequest)WebRequest.Create(api+url);r.Timeout=20000;r.UserAgent="NexusRename/0.2.3";using(var resp=r.GetResponse())using(var sr=new StreamReader(resp.GetResponseStream()))return Core.Json().DeserializeObject(sr.ReadToEnd());}catch(WebException e){if(e.Response is HttpWebResponse&&((HttpWebResponse)e.Response).StatusCode==(HttpStatusCode)429&&i<3){System.Threading.Thread.Sleep(1200*(i+1));continue;}throw;}}throw new Exception("Lookup failed.");}
 /// <summary>
 /// The id in the label keeps keys in matches unique when two shows share a name and premiere.
 /// </summary>
@@ -151,7 +151,7 @@ try{
 // checked with mkvmerge -J and hashed, and the hash is saved before either move, so Undo can tell
 // a later-edited output from ours. The source then goes to the backup before the stage takes the
 // destination name.
-if(clean){Log("Clearing titles: "+Path.GetFileName(c.Source));File.Copy(c.Source,c.Stage,false);Core.ClearTitles(c.Stage);var dict=(Dictionary<string,object>)Core.Json().DeserializeObject(Core.Run("mkvmerge",new[]{"-J",c.Stage}));var container=(Dictionary<string,object>)((Dictionary<string,object>)dict["container"])["properties"];if(container.ContainsKey("title")&&!string.IsNullOrEmpty(Convert.ToString(container["title"])))throw new Exception("Internal title verification failed.");c.Hash=Core.Hash(c.Stage);Core.Save(jp,j);File.Move(c.Source,c.Backup);File.Move(c.Stage,c.Destination);}
+if(clean){Log("Clearing titles: "+Path.GetFileName(c.Source));File.Copy(c.Source,c.Stage,false);Core.ClearTitles(c.Stage);var dict=(Dictionary<string,object>)Core.Json().DeserializeObject(Core.Run("mkvmerge","-J",c.Stage));var container=(Dictionary<string,object>)((Dictionary<string,object>)dict["container"])["properties"];if(container.ContainsKey("title")&&!string.IsNullOrEmpty(Convert.ToString(container["title"])))throw new Exception("Internal title verification failed.");c.Hash=Core.Hash(c.Stage);Core.Save(jp,j);File.Move(c.Source,c.Backup);File.Move(c.Stage,c.Destination);}
 else{c.Hash=Core.Hash(c.Source);Core.Save(jp,j);File.Move(c.Source,c.Destination);}
 Core.Save(jp,j);
 Log("Renamed: "+Path.GetFileName(c.Destination));
