@@ -200,11 +200,11 @@ namespace NexusRename
         /// Static overloads matching the MessageBox.Show signatures. Only YesNo makes a confirm
         /// dialog.
         /// </summary>
-        public static new DialogResult Show(string message) { return Show(null, message, "Nexus Rename", MessageBoxButtons.OK, MessageBoxIcon.None); }
-        public static new DialogResult Show(string message, string caption) { return Show(null, message, caption, MessageBoxButtons.OK, MessageBoxIcon.None); }
-        public static new DialogResult Show(IWin32Window owner, string message, string caption) { return Show(owner, message, caption, MessageBoxButtons.OK, MessageBoxIcon.None); }
-        public static new DialogResult Show(IWin32Window owner, string message, string caption, MessageBoxButtons buttons) { return Show(owner, message, caption, buttons, MessageBoxIcon.None); }
-        public static new DialogResult Show(IWin32Window owner, string message, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+        public static DialogResult Show(string message) { return Show(null, message, "Nexus Rename", MessageBoxButtons.OK, MessageBoxIcon.None); }
+        public static DialogResult Show(string message, string caption) { return Show(null, message, caption, MessageBoxButtons.OK, MessageBoxIcon.None); }
+        public static DialogResult Show(IWin32Window owner, string message, string caption) { return Show(owner, message, caption, MessageBoxButtons.OK, MessageBoxIcon.None); }
+        public static DialogResult Show(IWin32Window owner, string message, string caption, MessageBoxButtons buttons) { return Show(owner, message, caption, buttons, MessageBoxIcon.None); }
+        public static DialogResult Show(IWin32Window owner, string message, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
             using (var dialog = new AppDialog(message, caption, buttons == MessageBoxButtons.YesNo))
             {
